@@ -261,6 +261,8 @@ namespace Obvezo
                 _primary.Text = "完成";
                 _primary.EnabledLook = true;
                 _optPath.Visible = _optDesktop.Visible = false;
+                // The terminal choice stays open until 完成 is clicked.
+                _optLaunch.Enabled = true;
                 _optLaunch.Text = "打开终端";
                 _optLaunch.Bounds = new Rectangle(38, 220, 590, 30);
                 Invalidate();
@@ -329,33 +331,37 @@ namespace Obvezo
             // A GUID in the temp zip name keeps two installers running at once from writing to the
             // same file.
             string zipTmp = Path.Combine(Path.GetTempPath(), "obvezo-payload-" + Guid.NewGuid().ToString("N") + ".zip");
-            using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))
-            using (FileStream f = File.Create(zipTmp))
-                s.CopyTo(f);
-
-            using (ZipArchive zip = ZipFile.OpenRead(zipTmp))
+            // The finally removes the temp copy also when extraction fails, so a retry leaves none.
+            try
             {
-                int i = 0;
-                foreach (ZipArchiveEntry entry in zip.Entries)
+                using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip"))
+                using (FileStream f = File.Create(zipTmp))
+                    s.CopyTo(f);
+
+                using (ZipArchive zip = ZipFile.OpenRead(zipTmp))
                 {
-                    i++;
-                    // Archive paths use forward slashes, so they are turned into backslashes
-                    // before being joined under the base directory.
-                    string dest = Path.Combine(_baseDir, entry.FullName.Replace('/', '\\'));
-                    // Entries whose name ends in "/" are folder entries and have no data, so only
-                    // the folder is created.
-                    if (entry.FullName.EndsWith("/")) { Directory.CreateDirectory(dest); continue; }
-                    Directory.CreateDirectory(Path.GetDirectoryName(dest));
-                    // Passing true overwrites files left by an earlier install, so a reinstall
-                    // over an existing folder succeeds.
-                    entry.ExtractToFile(dest, true);
-                    // Progress runs from 15 to 55 across the entries and only updates every third
-                    // one; with 30 entries, entry 15 gives 15 + 40*15/30 = 35. Math.Max keeps an
-                    // empty archive from dividing by zero.
-                    if (i % 3 == 0) Step(15 + (int)(40.0 * i / Math.Max(1, zip.Entries.Count)), "正在解压核心程序…");
+                    int i = 0;
+                    foreach (ZipArchiveEntry entry in zip.Entries)
+                    {
+                        i++;
+                        // Archive paths use forward slashes, so they are turned into backslashes
+                        // before being joined under the base directory.
+                        string dest = Path.Combine(_baseDir, entry.FullName.Replace('/', '\\'));
+                        // Entries whose name ends in "/" are folder entries and have no data, so only
+                        // the folder is created.
+                        if (entry.FullName.EndsWith("/")) { Directory.CreateDirectory(dest); continue; }
+                        Directory.CreateDirectory(Path.GetDirectoryName(dest));
+                        // Passing true overwrites files left by an earlier install, so a reinstall
+                        // over an existing folder succeeds.
+                        entry.ExtractToFile(dest, true);
+                        // Progress runs from 15 to 55 across the entries and only updates every third
+                        // one; with 30 entries, entry 15 gives 15 + 40*15/30 = 35. Math.Max keeps an
+                        // empty archive from dividing by zero.
+                        if (i % 3 == 0) Step(15 + (int)(40.0 * i / Math.Max(1, zip.Entries.Count)), "正在解压核心程序…");
+                    }
                 }
             }
-            try { File.Delete(zipTmp); } catch { }
+            finally { try { File.Delete(zipTmp); } catch { } }
 
             Step(60, "正在配置 obvezo / jh 命令…");
             string exe = Path.Combine(_binDir, "obvezo.exe");
