@@ -386,8 +386,8 @@ namespace Obvezo
             Trace("after shortcut");
             if (desktop)
             {
-                string dt = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "norrerio CLI.lnk");
-                Shortcut.Create(dt, exe, _binDir, ico, "norrerio CLI");
+                string desktopLink = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "norrerio CLI.lnk");
+                Shortcut.Create(desktopLink, exe, _binDir, ico, "norrerio CLI");
             }
 
             Step(90, "正在注册卸载信息…");
